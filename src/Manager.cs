@@ -257,7 +257,7 @@ internal sealed class Manager : ServiceBase
             Run(Command(Pg("initdb"), "-D " + Quote(PgData) + " -U postgres --pwfile=" + Quote(passwordFile) + " -A scram-sha-256 --encoding=UTF8 --locale=C"), 90);
         }
         if (!File.Exists(Path.Combine(PgData, "PG_VERSION"))) throw new IOException("Missing dedicated PostgreSQL cluster.");
-        Run(Command(Pg(""), "-D " + Quote(PgData) + " -l " + Quote(Path.Combine(SiteDirectory, "postgres.log")) + " -o \"-p " + options.DatabasePort + " -h 127.0.0.1\" -w start"), 90, null, false);
+        Run(Command(Pg("pg_ctl"), "-D " + Quote(PgData) + " -l " + Quote(Path.Combine(SiteDirectory, "postgres.log")) + " -o \"-p " + options.DatabasePort + " -h 127.0.0.1\" -w start"), 90, null, false);
         if (fresh)
         {
             ProcessStartInfo psql = Command(Pg("psql"), "-X -q -w -h 127.0.0.1 -p " + options.DatabasePort + " -U postgres -d postgres -v ON_ERROR_STOP=1");
@@ -336,7 +336,7 @@ internal sealed class Manager : ServiceBase
         {
             File.Delete(Ready);
             if (options.Dedicated && File.Exists(Path.Combine(PgData, "postmaster.pid")))
-                Run(Command(Pg(""), "-D " + Quote(PgData) + " -m fast -w stop"), 90);
+                Run(Command(Pg("pg_ctl"), "-D " + Quote(PgData) + " -m fast -w stop"), 90);
         }
         }
     }
