@@ -290,54 +290,53 @@ internal sealed class Manager : ServiceBase
 
     private static void Serve()
     {
-        FileStream running = File.Open(Lock, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-        using (running)
+        using (File.Open(Lock, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
         {
-        Settings options = Load();
-        try
-        {
-            File.Delete(Ready); File.Delete(Failed);
-            bool fresh = File.Exists(Path.Combine(SiteDirectory, "setup.json"));
-            if (options.Dedicated) Database(options, fresh);
-            if (fresh)
+            Settings options = Load();
+            try
             {
-                ProcessStartInfo setup = Java("setup");
-                setup.Arguments += " " + Quote(Path.Combine(SiteDirectory, "setup.json")) + " " + Quote(Operator);
-                Run(setup, 180);
-                if (!File.Exists(Path.Combine(Operator, "web-admin.password"))) throw new IOException("Setup did not issue an administrator password");
-                File.Delete(Path.Combine(SiteDirectory, "setup.json"));
-                File.Delete(Password);
-            }
-            if (StopRequested.WaitOne(0) || File.Exists(Halt)) return;
-            ProcessStartInfo server = Java("run-service");
-            server.RedirectStandardInput = server.RedirectStandardError = server.RedirectStandardOutput = true;
-            using (Process process = new Process { StartInfo = server })
-            {
-                process.OutputDataReceived += (sender, e) => { if (e.Data != null) { Log(e.Data); if (e.Data.Contains("\"state\":\"ADMIN_READY\"")) Save(Ready, "ready"); } };
-                process.ErrorDataReceived += (sender, e) => { if (e.Data != null) Log(e.Data); };
-                process.Start(); process.BeginErrorReadLine(); process.BeginOutputReadLine();
-                while (!process.WaitForExit(500))
-                    if (StopRequested.WaitOne(0) || File.Exists(Halt))
-                    {
-                        process.StandardInput.WriteLine("stop"); process.StandardInput.Close();
-                        if (!process.WaitForExit(45000))
+                File.Delete(Ready); File.Delete(Failed);
+                bool fresh = File.Exists(Path.Combine(SiteDirectory, "setup.json"));
+                if (options.Dedicated) Database(options, fresh);
+                if (fresh)
+                {
+                    ProcessStartInfo setup = Java("setup");
+                    setup.Arguments += " " + Quote(Path.Combine(SiteDirectory, "setup.json")) + " " + Quote(Operator);
+                    Run(setup, 180);
+                    if (!File.Exists(Path.Combine(Operator, "web-admin.password"))) throw new IOException("Setup did not issue an administrator password");
+                    File.Delete(Path.Combine(SiteDirectory, "setup.json"));
+                    File.Delete(Password);
+                }
+                if (StopRequested.WaitOne(0) || File.Exists(Halt)) return;
+                ProcessStartInfo server = Java("run-service");
+                server.RedirectStandardInput = server.RedirectStandardError = server.RedirectStandardOutput = true;
+                using (Process process = new Process { StartInfo = server })
+                {
+                    process.OutputDataReceived += (sender, e) => { if (e.Data != null) { Log(e.Data); if (e.Data.Contains("\"state\":\"ADMIN_READY\"")) Save(Ready, "ready"); } };
+                    process.ErrorDataReceived += (sender, e) => { if (e.Data != null) Log(e.Data); };
+                    process.Start(); process.BeginErrorReadLine(); process.BeginOutputReadLine();
+                    while (!process.WaitForExit(500))
+                        if (StopRequested.WaitOne(0) || File.Exists(Halt))
                         {
-                            Log("Gateway exceeded the 45 second shutdown deadline.");
-                            process.Kill();
+                            process.StandardInput.WriteLine("stop"); process.StandardInput.Close();
+                            if (!process.WaitForExit(45000))
+                            {
+                                Log("Gateway exceeded the 45 second shutdown deadline.");
+                                process.Kill();
+                            }
+                            break;
                         }
-                        break;
-                    }
-                process.WaitForExit();
-                if (process.ExitCode != 0) throw new IOException("Gateway exit " + process.ExitCode);
+                    process.WaitForExit();
+                    if (process.ExitCode != 0) throw new IOException("Gateway exit " + process.ExitCode);
+                }
             }
-        }
-        catch (Exception exception) { Log(exception.ToString()); Save(Failed, "failed"); throw; }
-        finally
-        {
-            File.Delete(Ready);
-            if (options.Dedicated && File.Exists(Path.Combine(PgData, "postmaster.pid")))
-                Run(Command(Pg("pg_ctl"), "-D " + Quote(PgData) + " -m fast -w stop"), 90);
-        }
+            catch (Exception exception) { Log(exception.ToString()); Save(Failed, "failed"); throw; }
+            finally
+            {
+                File.Delete(Ready);
+                if (options.Dedicated && File.Exists(Path.Combine(PgData, "postmaster.pid")))
+                    Run(Command(Pg("pg_ctl"), "-D " + Quote(PgData) + " -m fast -w stop"), 90);
+            }
         }
     }
 
