@@ -218,8 +218,7 @@ internal sealed class Manager : ServiceBase
             password = File.ReadAllText(args[7], Utf8).TrimEnd('\r', '\n');
             if (password.Length == 0 || password.IndexOfAny(new[] { '\r', '\n', '\0' }) >= 0) throw new ArgumentException("Expected one line in the database password file.");
         }
-        string drive = Path.GetPathRoot(App);
-        if (new DriveInfo(drive).DriveFormat != "NTFS") throw new IOException("Install on local NTFS.");
+        if (new DriveInfo(Path.GetPathRoot(App)).DriveFormat != "NTFS") throw new IOException("Install on local NTFS.");
         if (!options.Dedicated) ValidateDatabase(options, host, database, role, password);
         PrivateSite(options.ServiceMode);
         string jdbc = "jdbc:postgresql://" + host + ":" + options.DatabasePort + "/" + database;
